@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using FFmpeg.AutoGen;
+
+namespace MpcNe.Playback.Decoding;
+
+public static class FFmpegInitializer
+{
+    private static readonly object _lock = new();
+    private static bool _initialized;
+
+    // Allowed I/O protocols for FFmpeg demuxing — restricts to local file, memory,
+    // and standard network streaming protocols. Excludes dangerous protocols like
+    // pipe, exec, subfile, concat, etc.
+    public const string ProtocolWhitelist =
+        "file,crypto,data,http,https,tcp,tls";
+
+    // DVD VIDEO_TS / VOB paths are opened as concat: lists.
+    public const string DvdProtocolWhitelist = "file,concat";
+
+    private static readonly string[] RequiredLibraryPatterns =
+    {
+        "avcodec-*.dll",
+        "avformat-*.dll",
+        "avutil-*.dll",
+        "swresample-*.dll",
+        "swscale-*.dll"
+    };
+
+    public static string? ResolvedLibrariesPath { get; private set; }
+
+    public static string ResolveProtocolWhitelist(string path)
+    {
+        return path.StartsWith("concat:", StringComparison.OrdinalIgnoreCase)
+            ? DvdProtocolWhitelist
+            : ProtocolWhitelist;
+    }
+
+    // Identify a URL source so FFmpeg's network behaviour can be tuned - a bounded
+    // read timeout and reconnect on transient errors.
+    private const string HttpScheme = "http://";
+    private const string HttpsScheme = "https://";
+    private const string UncPrefix = @"\\";
+
+    // rw_timeout is in microseconds; 5s is generous for high-latency WAN links without
+    // hanging forever on a truly dead socket.
+    public const long NetworkRwTimeoutMicros = 5_000_000;
+
+    // Location bucket tags returned by DescribeSourceLocation.
+    private const string SourceLocationUrl = "url";
+    private const string SourceLocationNas = "nas";
+    private const string SourceLocationLocal = "local";
+    private const string SourceLocationUnknown = "unknown";
+
+    // Seek-window size (bytes) applied to network sources; larger than FFmpeg's
+    // 4 KiB default.
+    public const int NetworkShortSeekSizeBytes = 65536;
+
+    public static bool IsNetworkSource(string path)
+    {
+        return !string.IsNullOrEmpty(path)
+            && (path.StartsWith(HttpScheme, StringComparison.OrdinalIgnoreCase)
+                || path.StartsWith(HttpsScheme, StringComparison.OrdinalIgnoreCase));
+    }
+
+    // Bucket a source path: URL (http/https), NAS (UNC or a network-drive letter),
+    // local, or unknown.
+    public static string DescribeSourceLocation(string path)
+    {
+        if (string.IsNullOrEmpty(path)) return SourceLocationUnknown;
+        if (IsNetworkSource(path)) return SourceLocationUrl;
+        if (path.StartsWith("concat:", StringComparison.OrdinalIgnoreCase))
+        {
+            path = path.Substring("concat:".Length).Split('|')[0];
+            if (string.IsNullOrEmpty(path)) return SourceLocationUnknown;
+        }
+        try
+        {
+            if (path.StartsWith(UncPrefix, StringComparison.Ordinal)) return SourceLocationNas;
+            var root = Path.GetPathRoot(path);
+            if (string.IsNullOrEmpty(root)) return SourceLocationUnknown;
+            return new DriveInfo(root).DriveType == DriveType.Network
+                ? SourceLocationNas : SourceLocationLocal;
+        }
+        catch { return SourceLocationUnknown; }
+    }
+
+    // Apply network-hardening options to avformat_open_input's options dict, only for
+    // http/https sources. rw_timeout bounds a stalled read; reconnect and
+    // reconnect_on_network_error let a transient drop self-heal; short_seek_size
+    // enlarges the seek window past FFmpeg's 4 KiB default.
+    // Safe to call for local sources - it returns immediately without setting anything.
+    public static unsafe void ApplyNetworkStreamOptions(AVDictionary** opts, string path)
+    {
+        if (!IsNetworkSource(path))
+            return;
+        ffmpeg.av_dict_set_int(opts, "rw_timeout", NetworkRwTimeoutMicros, 0);
+        ffmpeg.av_dict_set_int(opts, "reconnect", 1, 0);
+        ffmpeg.av_dict_set_int(opts, "reconnect_on_network_error", 1, 0);
+        ffmpeg.av_dict_set_int(opts, "short_seek_size", NetworkShortSeekSizeBytes, 0);
+    }
+
+    public static bool HasBundledLibraries()
+    {
+        // Checks the application directory only.
+        var dir = AppContext.BaseDirectory;
+        return RequiredLibraryPatterns.All(pattern => Directory.EnumerateFiles(dir, pattern).Any());
+    }
+
+    public static void EnsureInitialized()
+    {
+        if (_initialized) return;
+        lock (_lock)
+        {
+            if (_initialized) return;
+
+            var libPath = AppContext.BaseDirectory;
+            ffmpeg.RootPath = libPath;
+            DynamicallyLoadedBindings.Initialize();
+
+            ResolvedLibrariesPath = libPath;
+            _initialized = true;
+        }
+    }
+
+    public static FFmpegProbeResult Probe()
+    {
+        var searchPaths = GetSearchPaths();
+        if (!HasBundledLibraries())
+        {
+            return new FFmpegProbeResult(false, string.Empty, string.Empty, searchPaths);
+        }
+        try
+        {
+            EnsureInitialized();
+            var version = ffmpeg.av_version_info();
+            return new FFmpegProbeResult(true, ResolvedLibrariesPath ?? string.Empty, version ?? string.Empty, searchPaths);
+        }
+        catch
+        {
+            return new FFmpegProbeResult(false, string.Empty, string.Empty, searchPaths);
+        }
+    }
+
+    public static IReadOnlyList<string> GetSearchPaths()
+    {
+        return new[] { AppContext.BaseDirectory };
+    }
+}
