@@ -21,7 +21,7 @@ public sealed unsafe partial class PcmDecoder : IDisposable
     }
 
     private const AVSampleFormat OutputSampleFormat = AVSampleFormat.AV_SAMPLE_FMT_FLT;
-    private const SampleType OutputSampleType = SampleType.Float32;
+    private const AudioSampleType OutputSampleType = AudioSampleType.Float32;
 
     /// <summary>
     /// Upper bound of samples pulled in one drain; anything the resampler holds beyond this is not

@@ -772,7 +772,7 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
         AVFilter* filter = ffmpeg.avfilter_get_by_name(name);
         if ((nint)filter == 0)
         {
-            throw new InvalidOperationException($"avfilter '{name}' not found (is avfilter-11.dll next to the EXE?).");
+            throw new InvalidOperationException($"avfilter '{name}' not found (is avfilter-10.dll next to the EXE?).");
         }
 
         AVFilterContext* context = null;

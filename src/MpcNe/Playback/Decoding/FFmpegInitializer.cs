@@ -144,6 +144,12 @@ public static class FFmpegInitializer
         }
     }
 
+    // The Windows file name FFmpeg.AutoGen loads for a library, e.g. "avfilter-10.dll".
+    public static string BundledLibraryFileName(string name)
+    {
+        return $"{name}-{ffmpeg.LibraryVersionMap[name]}.dll";
+    }
+
     public static IReadOnlyList<string> GetSearchPaths()
     {
         return new[] { AppContext.BaseDirectory };
