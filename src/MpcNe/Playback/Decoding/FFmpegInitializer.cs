@@ -102,6 +102,18 @@ public static class FFmpegInitializer
         ffmpeg.av_dict_set_int(opts, "short_seek_size", NetworkShortSeekSizeBytes, 0);
     }
 
+    // Opens a source for demuxing with its protocol whitelist and, for URLs, the network options;
+    // returns avformat_open_input's code.
+    public static unsafe int OpenInput(string path, AVFormatContext** formatCtx)
+    {
+        AVDictionary* options = null;
+        ffmpeg.av_dict_set(&options, "protocol_whitelist", ResolveProtocolWhitelist(path), 0);
+        ApplyNetworkStreamOptions(&options, path);
+        int code = ffmpeg.avformat_open_input(formatCtx, path, null, &options);
+        ffmpeg.av_dict_free(&options);
+        return code;
+    }
+
     public static bool HasBundledLibraries()
     {
         // Checks the application directory only.

@@ -103,12 +103,7 @@ public sealed unsafe class FFmpegVideoDecoder : IDisposable
     private void Open(string path, AVHWDeviceType? hwDevice)
     {
         AVFormatContext* formatCtx = null;
-        AVDictionary* options = null;
-        ffmpeg.av_dict_set(&options, "protocol_whitelist", FFmpegInitializer.ResolveProtocolWhitelist(path), 0);
-        FFmpegInitializer.ApplyNetworkStreamOptions(&options, path);
-        int code = ffmpeg.avformat_open_input(&formatCtx, path, null, &options);
-        ffmpeg.av_dict_free(&options);
-        Check(code, "avformat_open_input");
+        Check(FFmpegInitializer.OpenInput(path, &formatCtx), "avformat_open_input");
         _formatCtx = formatCtx;
         Check(ffmpeg.avformat_find_stream_info(_formatCtx, null), "avformat_find_stream_info");
 
