@@ -60,10 +60,7 @@ public sealed unsafe partial class PcmDecoder
 
         // Positions are measured from the container start, so a stream that starts later than
         // the container begins with that lead-in as silence.
-        long startTime = _formatCtx->start_time;
-        _containerStartSec = startTime == ffmpeg.AV_NOPTS_VALUE ? 0 : startTime / (double)ffmpeg.AV_TIME_BASE;
-        _formatStartPtsInStreamTb = startTime == ffmpeg.AV_NOPTS_VALUE ? 0
-            : ffmpeg.av_rescale_q(startTime, ffmpeg.av_get_time_base_q(), _streamTimeBase);
+        (_containerStartSec, _formatStartPtsInStreamTb) = FFmpegInitializer.ContainerStart(_formatCtx, _streamTimeBase);
         _containerDuration = _formatCtx->duration > 0
             ? TimeSpan.FromSeconds(_formatCtx->duration / (double)ffmpeg.AV_TIME_BASE)
             : stream->duration > 0

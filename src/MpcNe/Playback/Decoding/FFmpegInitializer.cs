@@ -114,6 +114,16 @@ public static class FFmpegInitializer
         return code;
     }
 
+    // The container's start time, in seconds and in a stream's time base (0 when unknown);
+    // decoders measure their positions from it.
+    public static unsafe (double Seconds, long StreamPts) ContainerStart(AVFormatContext* formatCtx, AVRational streamTimeBase)
+    {
+        long startTime = formatCtx->start_time;
+        return startTime == ffmpeg.AV_NOPTS_VALUE
+            ? (0, 0)
+            : (startTime / (double)ffmpeg.AV_TIME_BASE, ffmpeg.av_rescale_q(startTime, ffmpeg.av_get_time_base_q(), streamTimeBase));
+    }
+
     public static bool HasBundledLibraries()
     {
         // Checks the application directory only.

@@ -151,10 +151,7 @@ public sealed unsafe class FFmpegVideoDecoder : IDisposable
         }
         Check(ffmpeg.avcodec_open2(_codecCtx, codec, null), "avcodec_open2");
 
-        long startTime = _formatCtx->start_time;
-        _containerStartSec = startTime == ffmpeg.AV_NOPTS_VALUE ? 0 : startTime / (double)ffmpeg.AV_TIME_BASE;
-        _formatStartPtsInStreamTb = startTime == ffmpeg.AV_NOPTS_VALUE ? 0
-            : ffmpeg.av_rescale_q(startTime, ffmpeg.av_get_time_base_q(), _streamTimeBase);
+        (_containerStartSec, _formatStartPtsInStreamTb) = FFmpegInitializer.ContainerStart(_formatCtx, _streamTimeBase);
         _containerDuration = _formatCtx->duration > 0
             ? TimeSpan.FromSeconds(_formatCtx->duration / (double)ffmpeg.AV_TIME_BASE)
             : TimeSpan.Zero;
