@@ -3,8 +3,9 @@
  * provider at the device's pace on its own thread (a buffer of N frames every N/rate seconds,
  * divided by a speed-up factor so tests run faster than real time), keeps the float samples it
  * received for inspection, runs only at the rates it is given, raises DriverResetRequest on
- * demand and stops with PlaybackStopped when the provider ends (Read returns 0), as an ASIO
- * output does.
+ * demand and raises PlaybackStopped when stopped. As NAudio's AsioOut with its defaults, Init
+ * throws for a rate the device lacks and on a second call, and the device keeps pulling after the
+ * provider ends (Read returns 0): only Stop stops it.
  */
 using MpcNe.Playback.Output;
 using NAudio.Wave;
@@ -19,6 +20,7 @@ public sealed class StandInAsioOutput(int[] supportedRates, double speed = 8) : 
     private Thread? _thread;
     private volatile PlaybackState _state = PlaybackState.Stopped;
     private volatile bool _disposed;
+    private bool _initialized;
 
     public event EventHandler<StoppedEventArgs>? PlaybackStopped;
     public event EventHandler? DriverResetRequest;
@@ -46,7 +48,14 @@ public sealed class StandInAsioOutput(int[] supportedRates, double speed = 8) : 
 
     public void RaiseDriverResetRequest() => DriverResetRequest?.Invoke(this, EventArgs.Empty);
 
-    public void Init(IWaveProvider waveProvider) => _provider = waveProvider;
+    public void Init(IWaveProvider waveProvider)
+    {
+        // Marked before the rate is checked, so an Init that failed still counts.
+        if (_initialized) throw new InvalidOperationException("Already initialised this output; dispose it and create a new one");
+        _initialized = true;
+        if (!IsSampleRateSupported(waveProvider.WaveFormat.SampleRate)) throw new ArgumentException("SampleRate is not supported");
+        _provider = waveProvider;
+    }
 
     public void Play()
     {
@@ -97,16 +106,10 @@ public sealed class StandInAsioOutput(int[] supportedRates, double speed = 8) : 
             {
                 continue;
             }
-            int read;
             // Held across the read, so a reader of Received sees every buffer already taken.
             lock (_received)
             {
-                read = _provider.Read(buffer, 0, buffer.Length);
-                _received.AddRange(Floats(buffer.AsSpan(0, read)));
-            }
-            if (read == 0)
-            {
-                Stop();
+                _received.AddRange(Floats(buffer.AsSpan(0, _provider.Read(buffer, 0, buffer.Length))));
             }
         }
     }

@@ -182,7 +182,7 @@ public sealed class PlayerTests : IDisposable
     [Fact]
     public async Task NativeKeepsSupportedRatesResampleDoesNotAndResetsKeepTheDacMargin()
     {
-        var player = NewPlayer([8000, 16000]);
+        var player = NewPlayer([8000, 16000, 48000]);
         await player.OpenAsync(Ramp(0.5));
         Assert.Equal(8000, Device.OutputWaveFormat.SampleRate);
         // A new rate recreates the output.
@@ -194,9 +194,17 @@ public sealed class PlayerTests : IDisposable
         Assert.Equal(48000, Device.OutputWaveFormat.SampleRate);
         player.Dispose();
 
-        player = NewPlayer([8000], AsioPlaybackMode.Resample, resampleRate: 44100);
+        player = NewPlayer([8000, 44100], AsioPlaybackMode.Resample, resampleRate: 44100);
         await player.OpenAsync(Ramp(0.5));
         Assert.Equal(44100, Device.OutputWaveFormat.SampleRate);
+        player.Dispose();
+
+        // A rate the device lacks fails the open; the next open gets a fresh output and plays.
+        player = NewPlayer([48000], resampleRate: 44100);
+        await Assert.ThrowsAsync<ArgumentException>(() => player.OpenAsync(Ramp(0.5, 22050)));
+        await player.OpenAsync(Ramp(0.5, 48000));
+        player.Play();
+        Until(() => Frames(Device.Received).Count > 1000);
         player.Dispose();
 
         _devices.Clear();

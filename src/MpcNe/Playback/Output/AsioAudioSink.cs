@@ -216,9 +216,18 @@ public sealed class AsioAudioSink : IAudioSink
         return _output;
     }
 
+    /// <summary>A failed Init disposes the output, which cannot be initialised twice; the next open makes a new one.</summary>
     private void Init(IAsioOutput output, WaveFormat format)
     {
-        output.Init(new SinkWaveProvider(this, format));
+        try
+        {
+            output.Init(new SinkWaveProvider(this, format));
+        }
+        catch
+        {
+            DisposeOutput();
+            throw;
+        }
         _waveFormat = format;
         _outputRate = format.SampleRate;
         _latencyFrames = output.PlaybackLatency;
@@ -279,8 +288,8 @@ public sealed class AsioAudioSink : IAudioSink
     }
 
     /// <summary>
-    /// The device stops on its own when the source ends, and on a failure; a stop the player asked
-    /// for is not reported, because the player has already left Playing.
+    /// The device stops when Fill queues a stop at the end of the source, and on a failure; a stop
+    /// the player asked for is not reported, because the player has already left Playing.
     /// </summary>
     private void OnOutputStopped(object? sender, StoppedEventArgs e)
     {
@@ -303,7 +312,9 @@ public sealed class AsioAudioSink : IAudioSink
 
     /// <summary>
     /// The driver callback: silence while not started, seeking or inside the DAC margin, else the
-    /// source with the volume applied. Returns 0 once the source has ended, which stops the device.
+    /// source with the volume applied. Returns 0 once the source has ended and queues a stop on the
+    /// driver thread: AsioOut keeps pulling after a 0 read (its AutoStop is off), and the driver is
+    /// not stopped from inside its own callback.
     /// </summary>
     private int Fill(Span<byte> buffer, int blockAlign)
     {
@@ -334,11 +345,17 @@ public sealed class AsioAudioSink : IAudioSink
                 written += read;
                 fromSource += read;
             }
+            if (written == 0)
+            {
+                // The callbacks after the end are silence until Start.
+                _started = false;
+            }
             ApplyVolume(buffer.Slice(written - fromSource, fromSource));
             Interlocked.Add(ref _framesDelivered, fromSource / blockAlign);
         }
         if (written == 0)
         {
+            Post(() => _output?.Stop());
             return 0;
         }
         buffer[written..].Clear();
