@@ -58,6 +58,20 @@ public class VideoDecoderTests
     }
 
     [Fact]
+    public void SeekInAnMpegProgramStreamLandsOnTheFrameCoveringTheTarget()
+    {
+        // MPEG-PS has no keyframe index, so the container seek may land past the keyframe a target needs.
+        var ps = TestMedia.Ffmpeg(".mpg", "-f lavfi -i testsrc=s=352x288:r=25:d=4 -c:v mpeg2video -g 25 -f mpeg");
+        using var decoder = FFmpegVideoDecoder.TryOpen(ps, null, null)!;
+        // Inside a GOP, and inside the last one.
+        foreach (var (target, landing) in new[] { (500, 480), (1300, 1280), (3500, 3480) })
+        {
+            decoder.Seek(Ms(target));
+            Assert.Equal(Ms(landing), decoder.PostSeekActualPosition);
+        }
+    }
+
+    [Fact]
     public void FilesWithoutRealVideoGiveNullAndUnreadableOnesThrow()
     {
         var wav = TestMedia.WriteWav(44100, 1, 4410, (_, _) => 0);

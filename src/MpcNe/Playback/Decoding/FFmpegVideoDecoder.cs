@@ -191,7 +191,10 @@ public sealed unsafe class FFmpegVideoDecoder : IDisposable
 
     /// <summary>
     /// Seeks at or before <paramref name="target"/>, then decodes forward to the frame covering it
-    /// (the last frame when the target lies past the end), kept for the next read.
+    /// (the last frame when the target lies past the end), kept for the next read. A container
+    /// without a keyframe index (MPEG-PS, MPEG-TS) may land past the keyframe the target needs, so
+    /// the first frame decoded starts after the target or none comes: the container seek is then
+    /// repeated from further back, twice as far each time, until it reaches the start.
     /// </summary>
     public void Seek(TimeSpan target)
     {
@@ -205,26 +208,35 @@ public sealed unsafe class FFmpegVideoDecoder : IDisposable
             // A VOB timeline seeks by its own navigation data; EAGAIN leaves the seek to the container.
             int code = _vobTimeline?.SeekToVobu(_formatCtx, targetPts, _streamTimeBase, ref _vobLastOffsetTicks, VobTimelineDecoderLabel)
                 ?? ffmpeg.AVERROR(ffmpeg.EAGAIN);
-            if (code == ffmpeg.AVERROR(ffmpeg.EAGAIN))
-                code = ffmpeg.avformat_seek_file(_formatCtx, _streamIndex, long.MinValue, targetPts, targetPts, 0);
-            if (code < 0)
-            {
-                AsioDiagnosticLog.Line($"[MiCo-Video] seek to {target.TotalSeconds:F3}s failed: {FormatError(code)}");
-                return;
-            }
-
-            ffmpeg.avcodec_flush_buffers(_codecCtx);
-            _sentEof = false;
-            ffmpeg.av_frame_unref(_heldFrame);
+            bool containerSeek = code == ffmpeg.AVERROR(ffmpeg.EAGAIN);
+            long oneSecond = ffmpeg.av_rescale_q(TimeSpan.TicksPerSecond, TicksTimeBase, _streamTimeBase);
             bool held = false;
-            // Frames ending at or before the target are passed over unconverted; the last one
-            // decoded is held so a target past the end still lands on a frame.
-            while (ReceiveFrame(_frame))
+            for (long back = 0; ; back = Math.Max(2 * back, oneSecond))
             {
+                if (containerSeek)
+                    code = ffmpeg.avformat_seek_file(_formatCtx, _streamIndex, long.MinValue, targetPts - back, targetPts - back, 0);
+                if (code < 0)
+                {
+                    AsioDiagnosticLog.Line($"[MiCo-Video] seek to {target.TotalSeconds:F3}s failed: {FormatError(code)}");
+                    return;
+                }
+
+                ffmpeg.avcodec_flush_buffers(_codecCtx);
+                _sentEof = false;
                 ffmpeg.av_frame_unref(_heldFrame);
-                ffmpeg.av_frame_move_ref(_heldFrame, _frame);
-                held = true;
-                if (_lastPts + Format.FrameInterval > target) break;
+                held = false;
+                TimeSpan? first = null;
+                // Frames ending at or before the target are passed over unconverted; the last one
+                // decoded is held so a target past the end still lands on a frame.
+                while (ReceiveFrame(_frame))
+                {
+                    first ??= _lastPts;
+                    ffmpeg.av_frame_unref(_heldFrame);
+                    ffmpeg.av_frame_move_ref(_heldFrame, _frame);
+                    held = true;
+                    if (_lastPts + Format.FrameInterval > target) break;
+                }
+                if (!containerSeek || first <= target || targetPts - back <= _formatStartPtsInStreamTb) break;
             }
             if (!held) return;
 
