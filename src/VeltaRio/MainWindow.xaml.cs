@@ -94,6 +94,8 @@ public partial class MainWindow : Window
         player.SetLoopOptions(TimeSpan.FromSeconds(_settings.LoopGapSeconds), _settings.LoopRepeatCount);
         player.StateChanged += (_, _) => RefreshStatus();
         player.LoopChanged += (_, _) => RefreshStatus();
+        // The device failing, or the cache failing to fill; the status line says Error.
+        player.ErrorOccurred += (_, ex) => ShowError("Error_PlaybackFailed", ex);
         return player;
     }
 
@@ -262,12 +264,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             // MediaSourceOpenException for an unreadable file, or the device failing to prepare.
-            MessageBox.Show(
-                this,
-                LocalizationService.L("Error_OpenFailed", ex.Message),
-                LocalizationService.L("App_Name"),
-                MessageBoxButton.OK,
-                MessageBoxImage.Error);
+            ShowError("Error_OpenFailed", ex);
             return;
         }
 
@@ -283,6 +280,14 @@ public partial class MainWindow : Window
             player.Play();
         }
     }
+
+    private void ShowError(string key, Exception ex) =>
+        MessageBox.Show(
+            this,
+            LocalizationService.L(key, ex.Message),
+            LocalizationService.L("App_Name"),
+            MessageBoxButton.OK,
+            MessageBoxImage.Error);
 
     private void SaveFileState()
     {
@@ -301,24 +306,22 @@ public partial class MainWindow : Window
 
     private void RefreshStatus()
     {
+        // The tables format the TimeSpans; a loop point that is not set is the text "-", which
+        // the format passes by.
         string loop = _player.LoopStart == null && _player.LoopEnd == null
             ? LocalizationService.L("Status_LoopOff")
             : LocalizationService.L(
                 "Status_LoopFormat",
-                FormatTime(_player.LoopStart),
-                FormatTime(_player.LoopEnd),
+                (object?)_player.LoopStart ?? "-",
+                (object?)_player.LoopEnd ?? "-",
                 LocalizationService.L(_player.LoopEnabled ? "Status_LoopEnabled" : "Status_LoopDisabled"));
         StatusText.Text = LocalizationService.L(
             "Status_Format",
-            FormatTime(_player.Position),
-            FormatTime(_player.Duration),
+            _player.Position,
+            _player.Duration,
             LocalizationService.L("State_" + _player.State),
             loop,
             Math.Round(_player.Tempo * 100),
             Math.Round(_player.PitchCents));
     }
-
-    private static string FormatTime(TimeSpan? time) =>
-        time is not { } t ? "-"
-        : t.ToString(t.TotalHours >= 1 ? @"h\:mm\:ss\.f" : @"m\:ss\.f");
 }

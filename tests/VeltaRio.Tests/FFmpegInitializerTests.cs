@@ -34,11 +34,26 @@ public class FFmpegInitializerTests
     }
 
     [Fact]
-    public void EnsureInitializedLoadsFFmpeg71BesideTheAssemblies()
+    public void ProbeFindsFFmpeg71UnderItsWindowsNamesBesideTheAssemblies()
     {
-        FFmpegInitializer.EnsureInitialized();
-        Assert.StartsWith("7.1", ffmpeg.av_version_info());
-        Assert.Equal(AppContext.BaseDirectory, FFmpegInitializer.ResolvedLibrariesPath);
-        Assert.Equal("avfilter-10.dll", FFmpegInitializer.BundledLibraryFileName("avfilter"));
+        // Laid out as on Windows: the DLL names Probe looks for, linked to the libraries copied here.
+        var links = new[] { "avcodec", "avformat", "avutil", "swresample", "swscale" }.ToDictionary(
+            name => Path.Combine(AppContext.BaseDirectory, FFmpegInitializer.BundledLibraryFileName(name)),
+            name => $"lib{name}.so.{ffmpeg.LibraryVersionMap[name]}");
+        foreach (var link in links.Keys) File.Delete(link);
+        Assert.False(FFmpegInitializer.Probe().Available);
+        try
+        {
+            foreach (var (link, library) in links) File.CreateSymbolicLink(link, library);
+            var probe = FFmpegInitializer.Probe();
+            Assert.True(probe.Available);
+            Assert.StartsWith("7.1", probe.Version);
+            Assert.Equal(AppContext.BaseDirectory, probe.Path);
+            Assert.Equal("avfilter-10.dll", FFmpegInitializer.BundledLibraryFileName("avfilter"));
+        }
+        finally
+        {
+            foreach (var link in links.Keys) File.Delete(link);
+        }
     }
 }

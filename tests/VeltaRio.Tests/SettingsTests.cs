@@ -131,6 +131,8 @@ public class LocalizationTests
             Assert.Equal("Move B later 200 ms", Label(AppAction.LoopEndLaterCoarse));
             Assert.Equal("Tempo down 5%", Label(AppAction.TempoDown));
             Assert.Equal("Pitch up 10 cents", Label(AppAction.PitchUpFine));
+            // The status line passes TimeSpans, and "-" for a loop point that is not set.
+            Assert.Equal("Loop 0:00:01.005 - - (on)", LocalizationService.L("Status_LoopFormat", TimeSpan.FromMilliseconds(1005), "-", "on"));
 
             Assert.Equal(Strings.En.Keys.Order(), Strings.Ja.Keys.Order());
             Assert.All(Enum.GetValues<AppAction>(), a => Assert.DoesNotContain("Action_", Label(a)));

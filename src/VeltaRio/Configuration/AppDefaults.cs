@@ -4,8 +4,9 @@ using VeltaRio.Input;
 namespace VeltaRio.Configuration;
 
 /// <summary>
-/// Fixed amounts of the player and the choices the dialogs list. Every property is a getter, so
-/// loading this class touches no WPF type until a WPF-typed member is read.
+/// Fixed amounts of the player and the choices the dialogs list. Every property but
+/// DefaultKeyBindings is a getter, and that one holds no WPF type, so loading this class touches
+/// no WPF type until a WPF-typed member is read.
 /// </summary>
 public static class AppDefaults
 {

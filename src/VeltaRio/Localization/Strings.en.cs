@@ -8,6 +8,7 @@ internal static partial class Strings
         ["App_Name"] = "VeltaRio",
         ["Error_FFmpegMissing"] = "The FFmpeg libraries (avcodec, avformat, avfilter, ...) were not found beside the program. Please reinstall VeltaRio.",
         ["Error_OpenFailed"] = "Could not open the file.\n{0}",
+        ["Error_PlaybackFailed"] = "Playback stopped because of an error.\n{0}",
         ["About_VersionFormat"] = "Version {0}",
 
         ["Menu_File"] = "_File",
@@ -21,7 +22,7 @@ internal static partial class Strings
         ["Open_Filter"] = "Media files|*.mp3;*.wav;*.flac;*.m4a;*.aac;*.ogg;*.opus;*.wma;*.mp4;*.m4v;*.mkv;*.webm;*.avi;*.mov;*.wmv;*.mpg;*.mpeg;*.vob|All files|*.*",
 
         // Status_Format: TimeSpan position, TimeSpan duration, state text, loop text, tempo percent,
-        // pitch cents. Status_LoopFormat: TimeSpan A, TimeSpan B, Status_LoopEnabled/Disabled text.
+        // pitch cents. Status_LoopFormat: TimeSpan A and B (or "-"), Status_LoopEnabled/Disabled text.
         ["Status_Format"] = @"{0:h\:mm\:ss} / {1:h\:mm\:ss}   {2}   {3}   Tempo {4:0.#}%   Pitch {5:+0;-0;0} cents",
         ["Status_LoopOff"] = "Loop: not set",
         ["Status_LoopFormat"] = @"Loop {0:h\:mm\:ss\.fff} - {1:h\:mm\:ss\.fff} ({2})",

@@ -7,6 +7,7 @@ internal static partial class Strings
         ["App_Name"] = "VeltaRio",
         ["Error_FFmpegMissing"] = "プログラムと同じフォルダーに FFmpeg ライブラリ (avcodec, avformat, avfilter など) が見つかりません。VeltaRio を入れ直してください。",
         ["Error_OpenFailed"] = "ファイルを開けませんでした。\n{0}",
+        ["Error_PlaybackFailed"] = "エラーのため再生が止まりました。\n{0}",
         ["About_VersionFormat"] = "バージョン {0}",
 
         ["Menu_File"] = "ファイル(_F)",
