@@ -238,5 +238,9 @@ public sealed class PlayerTests : IDisposable
         await Assert.ThrowsAsync<MediaOpenSupersededException>(() => older);
         Assert.Equal(newer, player.CurrentPath);
         Assert.Equal(PlaybackState.Ready, player.State);
+
+        // Closed before Play: the output OpenAsync started stops with it.
+        player.Close();
+        Until(() => Device.PlaybackState != NAudio.Wave.PlaybackState.Playing);
     }
 }

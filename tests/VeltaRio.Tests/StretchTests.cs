@@ -94,6 +94,17 @@ public class StretchTests
     }
 
     [Fact]
+    public void SeekAtTempoTwoKeepsPositionOnTheStretchedTimeline()
+    {
+        using var stretch = new StretchingAudioSource(new SineSource());
+        stretch.SetTempo(2.0);
+        Assert.Equal(48000, stretch.Read(new byte[48000]));
+        stretch.Seek(TimeSpan.FromSeconds(1.5));
+        ReadAll(stretch);
+        Assert.InRange((stretch.Position - stretch.Duration).Duration().TotalSeconds, 0, 0.05);
+    }
+
+    [Fact]
     public void TempoOneWithoutPitchPassesBytesThroughUnchanged()
     {
         var source = new SineSource();

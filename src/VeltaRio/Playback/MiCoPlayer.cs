@@ -492,7 +492,8 @@ public sealed class MiCoPlayer : IDisposable
 
         try
         {
-            if (_state is PlaybackState.Playing or PlaybackState.Paused)
+            // Ready counts too: OpenAsync has already started the sink.
+            if (_state is PlaybackState.Ready or PlaybackState.Playing or PlaybackState.Paused)
             {
                 // The state is set to Stopped before the sink is stopped, so a PlaybackStopped
                 // event caused by this stop is ignored by HandleSinkPlaybackStopped instead of

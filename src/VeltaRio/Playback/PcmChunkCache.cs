@@ -165,9 +165,10 @@ public sealed class PcmChunkCache : IDisposable
             _waiters.Add((index, tcs));
         }
 
-        // The registration is not disposed, and a cancelled waiter stays in _waiters until a fill
-        // or Dispose removes it; TrySetResult on it is then a no-op.
-        cancellationToken.Register(() => tcs.TrySetCanceled(cancellationToken));
+        // The registration is disposed once the wait ends. A cancelled waiter stays in _waiters
+        // until a fill or Dispose removes it; TrySetResult on it is then a no-op.
+        var registration = cancellationToken.Register(() => tcs.TrySetCanceled(cancellationToken));
+        _ = tcs.Task.ContinueWith(_ => registration.Dispose(), TaskScheduler.Default);
         return tcs.Task;
     }
 

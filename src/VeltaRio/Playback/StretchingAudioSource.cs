@@ -155,7 +155,7 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
 
     /// <summary>
     /// Time of the bytes handed out so far, plus the discontinuities seen in the inner source's
-    /// position.
+    /// position, scaled by the tempo.
     /// </summary>
     public TimeSpan Position =>
         AudioFormatExtensions.TimeForBytes(_format, Interlocked.Read(ref _outputBytes)) +
@@ -442,10 +442,10 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
     private void AddIfDiscontinuous(TimeSpan delta)
     {
         // Differences within ±1 ms are rounding between byte counts and the source's own position,
-        // and are ignored.
+        // and are ignored. A jump in media time counts at the tempo, as Position and Duration do.
         if (delta > DiscontinuityTolerance || delta < -DiscontinuityTolerance)
         {
-            Interlocked.Add(ref _discontinuityTicks, delta.Ticks);
+            Interlocked.Add(ref _discontinuityTicks, (long)(delta.Ticks / _tempo));
         }
     }
 
