@@ -176,10 +176,10 @@ public sealed unsafe partial class PcmDecoder : IDisposable
             ? _leadingSilenceTotalBytes - positionBytes
             : 0;
 
-        // Despite the name this is a timestamp in the audio stream's time base, offset by the
-        // container start. For 96000 bytes at 384000 B/s and a 1/90000 time base: 0.25 s * 90000 =
+        // The target as a timestamp in the audio stream's time base, offset by the container
+        // start. For 96000 bytes at 384000 B/s and a 1/90000 time base: 0.25 s * 90000 =
         // 22500, plus the start offset.
-        long seconds = (long)Math.Round(timelineBytes / (double)Format.BytesPerSecond * _streamTimeBase.den / _streamTimeBase.num)
+        long targetPts = (long)Math.Round(timelineBytes / (double)Format.BytesPerSecond * _streamTimeBase.den / _streamTimeBase.num)
             + _formatStartPtsInStreamTb;
 
         int seekStream;
@@ -189,16 +189,16 @@ public sealed unsafe partial class PcmDecoder : IDisposable
             seekStream = _seekAnchorStreamIndex;
             // Converts the target into the anchor stream's time base, since avformat_seek_file
             // interprets the timestamp in the time base of the stream it is given.
-            seekTimestamp = ffmpeg.av_rescale_q(seconds, _streamTimeBase, _seekAnchorTimeBase);
+            seekTimestamp = ffmpeg.av_rescale_q(targetPts, _streamTimeBase, _seekAnchorTimeBase);
         }
         else
         {
             seekStream = _audioStreamIndex;
-            seekTimestamp = seconds;
+            seekTimestamp = targetPts;
         }
 
         // A VOB timeline seeks by its own navigation data; EAGAIN leaves the seek to the container.
-        int seekCode = _vobTimeline?.SeekToVobu(_formatCtx, seconds, _streamTimeBase, ref _vobLastOffsetTicks, VobTimelineDecoderLabel)
+        int seekCode = _vobTimeline?.SeekToVobu(_formatCtx, targetPts, _streamTimeBase, ref _vobLastOffsetTicks, VobTimelineDecoderLabel)
             ?? ffmpeg.AVERROR(ffmpeg.EAGAIN);
         if (seekCode == ffmpeg.AVERROR(ffmpeg.EAGAIN))
         {
@@ -253,10 +253,10 @@ public sealed unsafe partial class PcmDecoder : IDisposable
                 long frameEnd = framePts + ffmpeg.av_rescale_q(_frame->nb_samples, sourceTimeBase, _streamTimeBase);
                 // A frame ending exactly at the target holds no samples at or after it and is
                 // discarded.
-                if (frameEnd <= seconds) { discarded++; ffmpeg.av_frame_unref(_frame); continue; }
+                if (frameEnd <= targetPts) { discarded++; ffmpeg.av_frame_unref(_frame); continue; }
 
-                if (framePts < seconds)
-                    skipSamples = (int)ffmpeg.av_rescale_q(seconds - framePts, _streamTimeBase, outTimeBase);
+                if (framePts < targetPts)
+                    skipSamples = (int)ffmpeg.av_rescale_q(targetPts - framePts, _streamTimeBase, outTimeBase);
                 else
                 {
                     // The landing frame starts after the target, so the shortfall is owed as
@@ -357,7 +357,7 @@ public sealed unsafe partial class PcmDecoder : IDisposable
     // first skip is logged once per decoder.
     private int FeedOnePacket()
     {
-        int sendFailures = 0;
+        int failures = 0;
         while (true)
         {
             int code = ffmpeg.av_read_frame(_formatCtx, _packet);
@@ -366,7 +366,7 @@ public sealed unsafe partial class PcmDecoder : IDisposable
             {
                 ffmpeg.av_packet_unref(_packet);
                 LogFirstReadError("av_read_frame", code);
-                if (++sendFailures >= MaxReadErrorsPerPacket)
+                if (++failures >= MaxReadErrorsPerPacket)
                 {
                     AsioDiagnosticLog.Line($"[MiCo-Decoder] av_read_frame kept failing ({FormatError(code)}) at {PositionBytes / (double)Format.BytesPerSecond:F3}s; treating as end of stream");
                     return ffmpeg.AVERROR_EOF;
@@ -394,7 +394,7 @@ public sealed unsafe partial class PcmDecoder : IDisposable
             if (sent >= 0 || sent == ffmpeg.AVERROR(ffmpeg.EAGAIN)) return 0;
 
             LogFirstReadError("avcodec_send_packet", sent);
-            if (++sendFailures >= MaxReadErrorsPerPacket)
+            if (++failures >= MaxReadErrorsPerPacket)
             {
                 AsioDiagnosticLog.Line($"[MiCo-Decoder] avcodec_send_packet kept failing ({FormatError(sent)}) at {PositionBytes / (double)Format.BytesPerSecond:F3}s; treating as end of stream");
                 return ffmpeg.AVERROR_EOF;
@@ -443,14 +443,13 @@ public sealed unsafe partial class PcmDecoder : IDisposable
     // Pulls what the resampler still buffers, at end of stream or after a seek.
     private void DrainResampler()
     {
-        const int drainSamples = ResamplerDrainSamples;
-        EnsureConvertCapacity(drainSamples * Format.BlockAlign);
+        EnsureConvertCapacity(ResamplerDrainSamples * Format.BlockAlign);
 
         int outSamples;
         fixed (byte* output = _convertBuffer)
         {
             byte** outputPtr = stackalloc byte*[1] { output };
-            outSamples = ffmpeg.swr_convert(_swrCtx, outputPtr, drainSamples, null, 0);
+            outSamples = ffmpeg.swr_convert(_swrCtx, outputPtr, ResamplerDrainSamples, null, 0);
         }
 
         _convertOffset = 0;
