@@ -224,7 +224,7 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
 
         ApplyPendingChanges();
 
-        if ((nint)_graph == 0)
+        if (_graph == null)
         {
             // No stretch configured: pure pass-through, but keep counting so Position is right.
             var direct = TakeLeftover(destination);
@@ -380,7 +380,7 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
     /// </summary>
     private unsafe void DrainGraph()
     {
-        if ((nint)_graph == 0)
+        if (_graph == null)
         {
             return;
         }
@@ -615,7 +615,7 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
     /// </remarks>
     private unsafe bool TryRetune(double tempo)
     {
-        if ((nint)_graph == 0 || _stageCount == 0)
+        if (_graph == null || _stageCount == 0)
         {
             return false;
         }
@@ -662,14 +662,14 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
         EnsureLayout();
 
         _graph = ffmpeg.avfilter_graph_alloc();
-        if ((nint)_graph == 0)
+        if (_graph == null)
         {
             throw new InvalidOperationException("avfilter_graph_alloc failed.");
         }
 
         _inFrame = ffmpeg.av_frame_alloc();
         _outFrame = ffmpeg.av_frame_alloc();
-        if ((nint)_inFrame == 0 || (nint)_outFrame == 0)
+        if (_inFrame == null || _outFrame == null)
         {
             throw new InvalidOperationException("av_frame_alloc failed.");
         }
@@ -770,16 +770,16 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
     private unsafe AVFilterContext* CreateFilter(string name, string instanceName, string? args)
     {
         AVFilter* filter = ffmpeg.avfilter_get_by_name(name);
-        if ((nint)filter == 0)
+        if (filter == null)
         {
             throw new InvalidOperationException($"avfilter '{name}' not found (is avfilter-10.dll next to the EXE?).");
         }
 
         AVFilterContext* context = null;
         var ret = ffmpeg.avfilter_graph_create_filter(
-            (AVFilterContext**)&context, filter, instanceName, args, null, _graph);
+            &context, filter, instanceName, args, null, _graph);
 
-        if (ret < 0 || (nint)context == 0)
+        if (ret < 0 || context == null)
         {
             throw new InvalidOperationException(
                 $"avfilter_graph_create_filter('{name}') failed: " + FormatError(ret));
@@ -835,7 +835,7 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
 
     private unsafe void FreeGraph()
     {
-        if ((nint)_graph != 0)
+        if (_graph != null)
         {
             AVFilterGraph* graph = _graph;
             ffmpeg.avfilter_graph_free(&graph);
@@ -847,14 +847,14 @@ public sealed partial class StretchingAudioSource : IAudioSource, IDisposable
         // With the count at zero, TryRetune refuses until a new graph is built.
         _stageCount = 0;
 
-        if ((nint)_inFrame != 0)
+        if (_inFrame != null)
         {
             AVFrame* frame = _inFrame;
             ffmpeg.av_frame_free(&frame);
             _inFrame = null;
         }
 
-        if ((nint)_outFrame != 0)
+        if (_outFrame != null)
         {
             AVFrame* frame = _outFrame;
             ffmpeg.av_frame_free(&frame);
