@@ -152,15 +152,14 @@ public partial class KeyBindingsWindow : Window
             Margin = new Thickness(0, 0, InnerControlRightMargin, 0)
         };
 
-        TextBox box = captureBox;
-        box.GotFocus += (_, _) =>
+        captureBox.GotFocus += (_, _) =>
             // Clicking (or tabbing) into a gesture cell selects its text at
             // once, so the existing value is visibly ready to be replaced
             // rather than needing a separate arming step.
-            box.SelectAll();
+            captureBox.SelectAll();
         // PreviewKeyDown tunnels, so the handler sees each key before the TextBox does and can
         // mark it handled.
-        box.PreviewKeyDown += OnCaptureKeyDown;
+        captureBox.PreviewKeyDown += OnCaptureKeyDown;
 
         Grid.SetColumn(captureBox, 1);
         rowGrid.Children.Add(captureBox);
@@ -174,10 +173,9 @@ public partial class KeyBindingsWindow : Window
             Padding = RowButtonPadding
         };
 
-        Button defaultButtonLocal = defaultButton;
-        defaultButtonLocal.Click += OnDefaultClick;
-        Grid.SetColumn(defaultButtonLocal, 2);
-        rowGrid.Children.Add(defaultButtonLocal);
+        defaultButton.Click += OnDefaultClick;
+        Grid.SetColumn(defaultButton, 2);
+        rowGrid.Children.Add(defaultButton);
 
         Button clearButton = new Button
         {
@@ -186,10 +184,9 @@ public partial class KeyBindingsWindow : Window
             Padding = RowButtonPadding
         };
 
-        Button clearButtonLocal = clearButton;
-        clearButtonLocal.Click += OnClearClick;
-        Grid.SetColumn(clearButtonLocal, 3);
-        rowGrid.Children.Add(clearButtonLocal);
+        clearButton.Click += OnClearClick;
+        Grid.SetColumn(clearButton, 3);
+        rowGrid.Children.Add(clearButton);
 
         return rowGrid;
     }

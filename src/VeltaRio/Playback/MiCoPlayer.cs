@@ -108,7 +108,7 @@ public sealed class MiCoPlayer : IDisposable
     }
 
     /// <summary>
-    /// アプリ独自テンポ 0.25〜2.0。WASAPI/ASIO/MCI共通でMiCoStretch経由。音程は変えない。
+    /// アプリ独自テンポ 0.25〜2.0。WASAPI/ASIO/MCI共通でStretchingAudioSource経由。音程は変えない。
     /// </summary>
     public double Tempo
     {
@@ -210,12 +210,11 @@ public sealed class MiCoPlayer : IDisposable
             ThrowIfOpenSuperseded(generation);
             try
             {
-                var timeline = vobTimeline;
                 // PcmDecoder background scan + cache fill initial buffer: off the owner thread.
                 cache = await Task
                     .Run(
                         () => new PcmChunkCache(
-                            new PcmDecoder(path, _sink.ResolvePlaybackRate, requiredChannels, timeline),
+                            new PcmDecoder(path, _sink.ResolvePlaybackRate, requiredChannels, vobTimeline),
                             AppDefaults.CacheChunkLength,
                             536870912L,
                             10,
