@@ -28,7 +28,7 @@ internal static class YtdlpJsonHelper
             return null;
         }
 
-        return e.TryGetInt32(out var v) ? v : (int?)null;
+        return e.TryGetInt32(out var v) ? v : null;
     }
 
     /// <summary>
@@ -41,7 +41,7 @@ internal static class YtdlpJsonHelper
             return null;
         }
 
-        return e.TryGetDouble(out var v) ? v : (double?)null;
+        return e.TryGetDouble(out var v) ? v : null;
     }
 }
 
@@ -129,9 +129,9 @@ public static class YtdlpResolver
             throw new InvalidOperationException("yt-dlp JSON has no 'formats' field");
         }
 
-        // 1080 is passed as the height cap for the selector; a null selection means nothing usable
+        // The selector caps the height at its default, 1080; a null selection means nothing usable
         // remained.
-        var selection = HlsFormatSelector.Select(formats, 1080);
+        var selection = HlsFormatSelector.Select(formats);
         if (selection is null)
         {
             throw new InvalidOperationException("No playable format found in yt-dlp output");
